@@ -93,7 +93,7 @@ namespace DorleNex.Components
         {
             if (seconds < 1 || double.IsNaN(seconds) || double.IsInfinity(seconds)) return "–";
             TimeSpan ts = TimeSpan.FromSeconds(seconds);
-            if (ts.TotalHours >= 1) return string.Format("{0:0}ó {1:00}p", ts.TotalHours, ts.Minutes);
+            if (ts.TotalHours >= 1) return string.Format("{0}ó {1:00}p", (int)ts.TotalHours, ts.Minutes);
             if (ts.TotalMinutes >= 1) return string.Format("{0:0}p {1:00}mp", ts.Minutes, ts.Seconds);
             return string.Format("{0:0}mp", ts.Seconds);
         }
