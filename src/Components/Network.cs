@@ -37,7 +37,7 @@ namespace DorleNex.Components
             Interface.totalsize = 0;
             Interface.lastBytes = 0;
             Interface.ResetProgress();
-            Task.Factory.StartNew(() => Run(repair));
+            Task.Run(() => Run(repair));
         }
 
         // Nem fut patch: azonnal. Különben a letöltés a következő darabnál áll le, és a then
