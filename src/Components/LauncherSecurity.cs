@@ -108,7 +108,7 @@ namespace DorleNex.Components
             try { processes = Process.GetProcessesByName(processName); }
             catch { return false; }
 
-            if (processes != null && processes.Length > 1)
+            if (processes != null && processes.Length > 0)
             {
                 error = "A(z) " + LauncherSettings.Name + " kliens már fut. Zárd be a futó klienst, majd indítsd újra a launchert.";
                 return true;

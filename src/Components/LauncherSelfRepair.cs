@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -12,6 +13,9 @@ namespace DorleNex.Components
 {
     public static class LauncherSelfRepair
     {
+        [DllImport("kernel32.dll")]
+        private static extern int GetOEMCP();
+
         public static void Check(MainWindow window)
         {
             if (string.IsNullOrWhiteSpace(Interface.LauncherUpdateUrl)) return;
@@ -43,7 +47,7 @@ namespace DorleNex.Components
             string version = GetValue(text, "VERSION");
             string url = GetValue(text, "URL");
             string sha = GetValue(text, "SHA256");
-            if (string.IsNullOrWhiteSpace(version) || string.IsNullOrWhiteSpace(url)) return;
+            if (string.IsNullOrWhiteSpace(version) || string.IsNullOrWhiteSpace(url) || string.IsNullOrWhiteSpace(sha)) return;
 
             int remote;
             int current;
@@ -82,7 +86,8 @@ namespace DorleNex.Components
                 script.AppendLine("move /Y \"" + escapedTemp + "\" \"" + escapedCurrent + "\" >nul");
                 script.AppendLine("start \"\" \"" + escapedCurrent + "\"");
                 script.AppendLine("del \"" + escapedBatch + "\" >nul 2>&1");
-                File.WriteAllText(batch, script.ToString(), Encoding.ASCII);
+                // a cmd.exe a konzol (OEM) kódlapján olvassa a szkriptet
+                File.WriteAllText(batch, script.ToString(), Encoding.GetEncoding(GetOEMCP()));
 
                 ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", "/c \"" + batch + "\"");
                 psi.CreateNoWindow = true;
