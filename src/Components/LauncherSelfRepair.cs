@@ -64,11 +64,8 @@ namespace DorleNex.Components
                 }
 
                 if (!File.Exists(temp) || new FileInfo(temp).Length < 1024) { SafeDelete(temp); return; }
-                if (!string.IsNullOrWhiteSpace(sha))
-                {
-                    string actual = GetSha256(temp);
-                    if (!sha.Equals(actual, StringComparison.OrdinalIgnoreCase)) { SafeDelete(temp); return; }
-                }
+                string actual = GetSha256(temp);
+                if (!sha.Equals(actual, StringComparison.OrdinalIgnoreCase)) { SafeDelete(temp); return; }
 
                 string current_exe = Process.GetCurrentProcess().MainModule.FileName;
                 string batch = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update_launcher.cmd");
