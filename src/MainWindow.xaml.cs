@@ -61,7 +61,7 @@ namespace DorleNex
             contentTimer.Start();
         }
 
-        private void ContentTimer_Tick(object sender, System.EventArgs e)
+        private void ContentTimer_Tick(object sender, EventArgs e)
         {
             RemoteContent.Load(this);
         }

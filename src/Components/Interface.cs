@@ -107,7 +107,7 @@ namespace DorleNex.Components
         {
             if (Window == null) return;
             Window.serverStatusText.Text = string.IsNullOrWhiteSpace(text) ? (online ? "SZERVER ONLINE" : "SZERVER OFFLINE") : text;
-            Window.serverStatusDot.Fill = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString(online ? "#6EF0A1" : "#FF657F"));
+            Window.serverStatusDot.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(online ? "#6EF0A1" : "#FF657F"));
         }
     }
 }

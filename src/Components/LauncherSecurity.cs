@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using DorleNex.Components;
 
 namespace DorleNex.Components
 {

@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
-using DorleNex.Components;
 
 namespace DorleNex.Components
 {
@@ -20,11 +19,7 @@ namespace DorleNex.Components
         {
             if (string.IsNullOrWhiteSpace(Interface.LauncherUpdateUrl)) return;
             if (!MscLicense.ExtrasEnabled) return; // engedély nélkül nincs frissítés-bejelentés sem
-            Task.Factory.StartNew(() =>
-            {
-                string text = Download(Interface.LauncherUpdateUrl);
-                return text;
-            }).ContinueWith(t => Apply(window, t.Result), TaskScheduler.FromCurrentSynchronizationContext());
+            Task.Factory.StartNew(() => Download(Interface.LauncherUpdateUrl)).ContinueWith(t => Apply(window, t.Result), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private static string Download(string url)
@@ -95,7 +90,7 @@ namespace DorleNex.Components
 
                 window.Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    System.Windows.MessageBox.Show(LauncherSettings.Title + " – új verzió érhető el. A launcher most frissíti magát.", LauncherSettings.Name, MessageBoxButton.OK, MessageBoxImage.Information);
+                    MessageBox.Show(LauncherSettings.Title + " – új verzió érhető el. A launcher most frissíti magát.", LauncherSettings.Name, MessageBoxButton.OK, MessageBoxImage.Information);
                     Application.Current.Shutdown();
                 }));
             }

@@ -57,12 +57,12 @@ namespace DorleNex.Components
             BigInteger u = Mod((y * y - 1) * Inv(D * y * y + 1));
             if (u.IsZero)
             {
-                return sign == 0 ? BigInteger.Zero : (BigInteger)(-1);
+                return sign == 0 ? BigInteger.Zero : -1;
             }
             BigInteger x = BigInteger.ModPow(u, (P + 3) / 8, P);
             if (!Mod(x * x - u).IsZero) x = Mod(x * I);
             if (!Mod(x * x - u).IsZero) return -1;
-            if ((int)(x & 1) != sign) x = P - x;
+            if ((x & 1) != sign) x = P - x;
             return x;
         }
 

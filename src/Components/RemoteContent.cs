@@ -201,9 +201,7 @@ namespace DorleNex.Components
             if (!data.TryGetValue(key, out value) || !long.TryParse(value, out seconds) || seconds <= 0) return null;
             try
             {
-                DateTime date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                date = date.AddSeconds(seconds);
-                return date.ToLocalTime();
+                return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds).ToLocalTime();
             }
             catch
             {
