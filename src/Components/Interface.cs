@@ -15,7 +15,7 @@ namespace DorleNex.Components
         public static string Folder = LauncherSettings.Slash(LauncherSettings.Get("PATCH_FOLDER", PatchBase + "client/"));
         public static string List = LauncherSettings.Get("PATCH_LIST", PatchBase + "patchlist.txt");
         public static string selfversion = "3";
-        public static string onlineversion = LauncherSettings.Get("VERSION_URL", Base + "version.txt");
+        public static string VersionUrl = LauncherSettings.Get("VERSION_URL", Base + "version.txt");
         public static string WebsiteUrl = LauncherSettings.Get("WEBSITE_URL");
         public static string RegisterUrl = LauncherSettings.Get("REGISTER_URL");
         public static string DiscordUrl = LauncherSettings.Get("DISCORD_URL");

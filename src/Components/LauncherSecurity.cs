@@ -36,8 +36,8 @@ namespace DorleNex.Components
                     return false;
                 }
 
-                long currentSize;
-                if (!long.TryParse(s[2], out currentSize) || currentSize < 0)
+                long size;
+                if (!long.TryParse(s[2], out size) || size < 0)
                 {
                     error = "Érvénytelen fájlméret a patchlistában: " + name;
                     return false;

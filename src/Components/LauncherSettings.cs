@@ -60,7 +60,7 @@ namespace DorleNex.Components
         static LauncherSettings()
         {
             Source = "beépített alapértékek";
-            // 1) beágyazott cíg (így a launcher működik önmagában is)
+            // 1) beágyazott cfg (így a launcher működik önmagában is)
             try
             {
                 string emb = ReadEmbedded();
