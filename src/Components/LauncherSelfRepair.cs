@@ -19,7 +19,9 @@ namespace DorleNex.Components
         {
             if (string.IsNullOrWhiteSpace(Interface.LauncherUpdateUrl)) return;
             if (!MscLicense.ExtrasEnabled) return; // engedély nélkül nincs frissítés-bejelentés sem
-            Task.Factory.StartNew(() => Download(Interface.LauncherUpdateUrl)).ContinueWith(t => Apply(window, t.Result), TaskScheduler.FromCurrentSynchronizationContext());
+            Task.Factory.StartNew(() => Download(Interface.LauncherUpdateUrl))
+                .ContinueWith(t => Apply(window, t.Result),
+                    TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private static string Download(string url)
